@@ -112,7 +112,7 @@ namespace InfinityHammerAddon
         /// </summary>
         private void OnDestroy()
         {
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(_harmony.Id);
             ToolEnhancements.Clear();
             TerrainPreview.Dispose();
             // Removes the command only if the registry still holds this instance, leaving any
