@@ -103,8 +103,9 @@ public static class Host
                 break;
             case "ghost":
                 GameObject ghost = HammerHelper.GetPlacementGhost();
-                if (ghost && Ground(Number(words[1]), Number(words[2]), out Heightmap heightmap, out int x, out int z))
-                    ghost.transform.position = new(Number(words[1]), heightmap.transform.position.y + heightmap.GetHeight(x, z), Number(words[2]));
+                float x = Number(words[1]), z = Number(words[2]);
+                if (ghost && Ground(x, z, out float height, out _))
+                    ghost.transform.position = new(x, height, z);
                 else
                     Print("The ghost needs a selected tool and loaded ground.");
                 break;
@@ -141,24 +142,25 @@ public static class Host
 
     private static void Look(float x, float z)
     {
-        if (!Ground(x, z, out Heightmap heightmap, out int i, out int j))
-        {
+        if (Ground(x, z, out float height, out Color paint))
+            Print(Invariant($"Ground at {x},{z}: height {height:0.00}, paint {paint.r:0.00} {paint.g:0.00} {paint.b:0.00} {paint.a:0.00}"));
+        else
             Print("No ground is loaded there.");
-            return;
-        }
-        Color paint = heightmap.GetPaintMask(i, j);
-        Print(Invariant($"Ground at {x},{z}: height {heightmap.transform.position.y + heightmap.GetHeight(i, j):0.00}, paint {paint.r:0.00} {paint.g:0.00} {paint.b:0.00} {paint.a:0.00}"));
     }
 
     /// <summary>
-    /// The terrain node nearest to the point, where a zone is loaded.
+    /// The world height and paint of the terrain node nearest to the point, where a zone is
+    /// loaded.
     /// </summary>
-    private static bool Ground(float x, float z, out Heightmap heightmap, out int i, out int j)
+    private static bool Ground(float x, float z, out float height, out Color paint)
     {
-        heightmap = Heightmap.FindHeightmap(new(x, 0f, z));
-        i = j = 0;
-        heightmap?.WorldToVertex(new(x, 0f, z), out i, out j);
-        return heightmap;
+        Heightmap heightmap = Heightmap.FindHeightmap(new(x, 0f, z));
+        (height, paint) = (0f, default);
+        if (!heightmap)
+            return false;
+        heightmap.WorldToVertex(new(x, 0f, z), out int i, out int j);
+        (height, paint) = (heightmap.transform.position.y + heightmap.GetHeight(i, j), heightmap.GetPaintMask(i, j));
+        return true;
     }
 
     /// <summary>

@@ -260,17 +260,23 @@ public class Heightmap : MonoBehaviour
     }
 
     /// <summary>
+    /// The world position of a node, at the heightmap's own height.
+    /// </summary>
+    internal Vector3 NodePosition(int index) => transform.position +
+        new Vector3((index % (m_width + 1) - m_width / 2) * m_scale, 0f, (index / (m_width + 1) - m_width / 2) * m_scale);
+
+    /// <summary>
     /// Rebuilds the heights: the ground plus the compiler's level and smooth offsets.
     /// </summary>
     public void Poke(int delay, bool force)
     {
         TerrainComp compiler = GetComponent<TerrainComp>();
-        Vector3 position = transform.position;
         m_heights.Clear();
         for (int index = 0; index < compiler.m_levelDelta.Length; index++)
-            m_heights.Add(World.Ground(position.x + (index % (m_width + 1) - m_width / 2) * m_scale,
-                position.z + (index / (m_width + 1) - m_width / 2) * m_scale) - position.y +
-                compiler.m_levelDelta[index] + compiler.m_smoothDelta[index]);
+        {
+            Vector3 node = NodePosition(index);
+            m_heights.Add(World.Ground(node.x, node.z) - node.y + compiler.m_levelDelta[index] + compiler.m_smoothDelta[index]);
+        }
     }
 }
 

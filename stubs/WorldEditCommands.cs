@@ -209,12 +209,9 @@ namespace WorldEditCommands
         /// </summary>
         private static void AddNodes<T>(List<T> nodes, TerrainComp compiler, Func<Vector3, float> distance) where T : TerrainNode, new()
         {
-            Heightmap heightmap = compiler.m_hmap;
-            int size = compiler.m_width + 1;
-            for (int index = 0; index < size * size; index++)
+            for (int index = 0; index < compiler.m_levelDelta.Length; index++)
             {
-                float d = distance(heightmap.transform.position + new Vector3((index % size - compiler.m_width / 2) * heightmap.m_scale,
-                    0f, (index / size - compiler.m_width / 2) * heightmap.m_scale));
+                float d = distance(compiler.m_hmap.NodePosition(index));
                 if (d <= 1f)
                     nodes.Add(new T { Index = index, Compiler = compiler, Distance = d });
             }
