@@ -64,12 +64,11 @@ namespace InfinityHammerAddon
             ValidateParameters(pars, paintOnly, clearVegetation, softness);
             bool paint = paintOnly || clearVegetation;
 
-            // Bounding radius of the selection; for a rectangle the larger half-extent is scaled
-            // by |sin|+|cos| of the angle, e.g. 10 at 45 degrees gives about 14.1.
+            // Bounding radius of the selection; for a rectangle the distance from its centre to a
+            // corner at any angle, e.g. half-extents 10 and 10 give about 14.1.
             float radius = pars.Radius != null
                 ? pars.Radius.Max
-                : Mathf.Max(pars.Width.Max, pars.Depth.Max) *
-                  (Mathf.Abs(Mathf.Sin(pars.Angle)) + Mathf.Abs(Mathf.Cos(pars.Angle)));
+                : Mathf.Sqrt(pars.Width.Max * pars.Width.Max + pars.Depth.Max * pars.Depth.Max);
             // One extra metre of margin so zones touching the edge must also be loaded.
             RequireLoadedArea(pars.Position, radius + 1f);
 

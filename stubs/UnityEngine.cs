@@ -212,6 +212,7 @@ namespace UnityEngine
         public static float Sin(float value) => MathF.Sin(value);
         public static float Cos(float value) => MathF.Cos(value);
         public static float Pow(float value, float power) => MathF.Pow(value, power);
+        public static float Sqrt(float value) => MathF.Sqrt(value);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
