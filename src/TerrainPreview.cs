@@ -14,6 +14,10 @@ internal static class TerrainPreview
     private const float SurfaceOffset = 0.06f;
     private const float MovingRefresh = 1f / 30f;
     private const float StationaryRefresh = 1f / 4f;
+    /// <summary>
+    /// Radius of the slope start ring, in metres.
+    /// </summary>
+    private const float StartMarkerRadius = 0.25f;
     private static readonly AccessTools.FieldRef<Heightmap, List<float>> Heights =
         AccessTools.FieldRefAccess<Heightmap, List<float>>("m_heights");
     private static readonly Color PreviewColor = new(1f, 0.15f, 0.8f, 0.9f);
@@ -113,7 +117,7 @@ internal static class TerrainPreview
         {
             float angle = i * Mathf.PI / 8f;
             _startMarker.SetPosition(i, start + up + new Vector3(
-                Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * StationaryRefresh);
+                Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * StartMarkerRadius);
         }
 
         _startMarker.enabled = true;
