@@ -353,7 +353,7 @@ namespace InfinityHammerAddon
 
 		internal static void Describe(Hud hud, Piece piece)
 		{
-			if (!piece || !RefreshSelection() || !CanInput() || piece != ((BaseSelection)_selection).GetSelectedPiece())
+			if (!piece || !RefreshSelection() || !CanInput() || piece != _selection.GetSelectedPiece())
 				return;
 
 			string info;
